@@ -13,6 +13,15 @@ namespace xdeltagui.Tests
     {
         private static readonly string stubs = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../../../../stubs");
 
+        // a fresh ROM folder holding the sample ROMs that match pattern
+        private static string romFolder(string pattern)
+        {
+          string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+          foreach (string file in Directory.GetFiles(stubs + "/roms", pattern))
+            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+          return dir;
+        }
+
         private static NnaForm start(string romDir)
         {
           NnaForm form = new NnaForm();
@@ -39,10 +48,7 @@ namespace xdeltagui.Tests
         [Fact]
         public void Start_GetsDat_UnpacksFolder_PatchesRoms()
         {
-          string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-          Directory.CreateDirectory(dir);
-          foreach (string file in Directory.GetFiles(stubs + "/roms"))
-            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+          string dir = romFolder("*");
           string patchDir = Path.GetTempPath() + "nna";
           if (Directory.Exists(patchDir))
             Directory.Delete(patchDir, true);
@@ -69,8 +75,7 @@ namespace xdeltagui.Tests
         {
           string dat = stubs + "/data/datomatic.no-intro.org/28.dat";
           File.Move(dat, dat + ".hidden");
-          string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-          File.Copy(stubs + "/roms/0002 - Beta (Europe).nds", dir + "/0002 - Beta (Europe).nds");
+          string dir = romFolder("0002*");
           NnaForm form;
           try
           {
