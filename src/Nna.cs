@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Diagnostics;
+using System.Threading;
 using System.Text.RegularExpressions;
 using Ionic.Zip;
 
@@ -34,10 +35,20 @@ namespace xdeltagui
         {
           nnaForm.update("Getting current NDS dat...");
           string dat = string.Empty;
+          int attempts = 0;
           do
           {
+            if (attempts++ > 0)
+            {
+              Thread.Sleep(3000);
+            }
             dat = getNdsDat();
-          } while (dat == string.Empty);
+          } while (dat == string.Empty && attempts < 5);
+          if (dat == string.Empty)
+          {
+            nnaForm.update("Couldn't get the NDS dat.  Giving up.");
+            return;
+          }
           
           //parse contents
           nnaForm.update("Parsing data...");

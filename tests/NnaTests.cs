@@ -88,5 +88,22 @@ namespace xdeltagui.Tests
           }
           Assert.Contains("The new crc for this rom is EA7437A7", waitFor(form, "Finished."));
         }
+
+        [Fact]
+        public void GetDat_EveryAttemptFails_GivesUp()
+        {
+          string dat = stubs + "/data/datomatic.no-intro.org/28.dat";
+          File.Move(dat, dat + ".hidden");
+          string log;
+          try
+          {
+            log = waitFor(start(romFolder("0002*")), "Couldn't get the NDS dat.  Giving up.");
+          }
+          finally
+          {
+            File.Move(dat + ".hidden", dat);
+          }
+          Assert.DoesNotContain("Parsing data...", log);
+        }
     }
 }
