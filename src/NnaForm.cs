@@ -13,6 +13,7 @@ namespace xdeltagui
         internal TextBox xdeltaBox = new TextBox();
         internal Button startButton = new Button();
         internal TextBox logBox = new TextBox();
+        private Thread worker;
 
         public NnaForm()
         {
@@ -39,10 +40,12 @@ namespace xdeltagui
 
         private void startButton_Click(object sender, EventArgs e)
         {
+          if (worker != null && worker.IsAlive)
+            return; // a run is still working on the folder
           nnaDir = dirBox.Text;
           Settings.Default.xdeltaPath = xdeltaBox.Text;
           Settings.Default.Save();
-          Thread worker = new Thread(new Nna(this).start);
+          worker = new Thread(new Nna(this).start);
           worker.IsBackground = true;
           worker.Start();
         }

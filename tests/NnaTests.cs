@@ -54,6 +54,7 @@ namespace xdeltagui.Tests
             Directory.Delete(patchDir, true);
 
           NnaForm form = start(dir);
+          form.startButton.PerformClick(); // a second Start while the run works
           Assert.Equal("", form.logBox.Text); // start() runs off the UI thread, waiting on it to log
           string log = waitFor(form, "Finished.");
 
@@ -63,7 +64,7 @@ namespace xdeltagui.Tests
                        Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
           foreach (string name in new[] { "0003 - Gamma (Japan).nds", "Extras.rar", "Homebrew.nds", "readme.txt" })
             Assert.Equal(File.ReadAllBytes(stubs + "/roms/" + name), File.ReadAllBytes(dir + "/" + name));
-          Assert.StartsWith("Getting current NDS dat...", log);
+          Assert.Equal(0, log.LastIndexOf("Getting current NDS dat...")); // one run only
           Assert.Contains("I can't find a patch for " + dir + "/0003 - Gamma (Japan).nds", log);
           Assert.Contains("I don't recognize " + dir + "/Homebrew.nds as a rom.", log);
           Assert.Contains("I don't support rar files yet.", log);
