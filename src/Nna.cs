@@ -209,7 +209,10 @@ namespace xdeltagui
                 StartInfo.CreateNoWindow = true;
                 Process process = Process.Start(StartInfo);
                 process.WaitForExit();
-                File.Delete(file);
+                if (process.ExitCode == 0)
+                {
+                  File.Delete(file);
+                }
                 break;
               case ".rar":
                 nnaForm.update("I don't support rar files yet.");
@@ -301,8 +304,10 @@ namespace xdeltagui
                     else
                     {
                       
-                      applyPatch(file, fileName, nnaForm.nnaDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(file) + "-patched.nds");
-                      File.Delete(file);
+                      if (applyPatch(file, fileName, nnaForm.nnaDir + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(file) + "-patched.nds"))
+                      {
+                        File.Delete(file);
+                      }
                     }
                   }
                 }
@@ -407,16 +412,16 @@ namespace xdeltagui
           return String.Empty;
         }
         
-        private void applyPatch(string orig, string patch, string newfile)
+        private bool applyPatch(string orig, string patch, string newfile)
         {
           ProcessStartInfo StartInfo = new ProcessStartInfo(Settings.Default.xdeltaPath);
           StartInfo.Arguments = StartInfo.Arguments + " -d -s \"" + orig + "\" \"" + patch + "\" \"" + newfile + "\"";
-          StartInfo.RedirectStandardOutput = true;
+          StartInfo.RedirectStandardError = true;
           StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
           StartInfo.UseShellExecute = false;
           StartInfo.CreateNoWindow = true;
           Process process = Process.Start(StartInfo);
-          StreamReader srIn = process.StandardOutput;
+          StreamReader srIn = process.StandardError;
           process.WaitForExit();
           if (process.HasExited) {
             string errMsg = srIn.ReadToEnd();
@@ -425,6 +430,7 @@ namespace xdeltagui
             }
             
           }
+          return process.ExitCode == 0;
         }
     }
 }

@@ -22,12 +22,12 @@ namespace xdeltagui.Tests
           return dir;
         }
 
-        private static NnaForm start(string romDir)
+        private static NnaForm start(string romDir, string xdelta = "/usr/bin/xdelta3")
         {
           NnaForm form = new NnaForm();
           form.Show();
           form.dirBox.Text = romDir;
-          form.xdeltaBox.Text = "/usr/bin/xdelta3";
+          form.xdeltaBox.Text = xdelta;
           form.startButton.PerformClick();
           return form;
         }
@@ -49,6 +49,7 @@ namespace xdeltagui.Tests
         public void Start_GetsDat_UnpacksFolder_PatchesRoms()
         {
           string dir = romFolder("*");
+          File.WriteAllText(dir + "/Broken.zip", "not a zip");
           string patchDir = Path.GetTempPath() + "nna";
           if (Directory.Exists(patchDir))
             Directory.Delete(patchDir, true);
@@ -60,10 +61,11 @@ namespace xdeltagui.Tests
 
           Assert.Equal(0xFD13E2A9, Crc32Algorithm.Compute(File.ReadAllBytes(dir + "/0001 - Alpha (USA)-patched.nds")));
           Assert.Equal(0xEA7437A7, Crc32Algorithm.Compute(File.ReadAllBytes(dir + "/0002 - Beta (Europe)-patched.nds")));
-          Assert.Equal(new[] { "0001 - Alpha (USA)-patched.nds", "0002 - Beta (Europe)-patched.nds", "0003 - Gamma (Japan).nds", "Extras.rar", "Homebrew.nds", "readme.txt" },
+          Assert.Equal(new[] { "0001 - Alpha (USA)-patched.nds", "0002 - Beta (Europe)-patched.nds", "0003 - Gamma (Japan).nds", "Broken.zip", "Extras.rar", "Homebrew.nds", "readme.txt" },
                        Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
           foreach (string name in new[] { "0003 - Gamma (Japan).nds", "Extras.rar", "Homebrew.nds", "readme.txt" })
             Assert.Equal(File.ReadAllBytes(stubs + "/roms/" + name), File.ReadAllBytes(dir + "/" + name));
+          Assert.Equal("not a zip", File.ReadAllText(dir + "/Broken.zip")); // kept: 7za could not extract it
           Assert.Equal(0, log.LastIndexOf("Getting current NDS dat...")); // one run only
           Assert.Contains("I can't find a patch for " + dir + "/0003 - Gamma (Japan).nds", log);
           Assert.Contains("I don't recognize " + dir + "/Homebrew.nds as a rom.", log);
@@ -105,6 +107,14 @@ namespace xdeltagui.Tests
             File.Move(dat + ".hidden", dat);
           }
           Assert.DoesNotContain("Parsing data...", log);
+        }
+
+        [Fact]
+        public void Patch_XdeltaFails_KeepsRom()
+        {
+          string dir = romFolder("0002*");
+          waitFor(start(dir, "/bin/false"), "Finished.");
+          Assert.Equal(new[] { dir + "/0002 - Beta (Europe).nds" }, Directory.GetFiles(dir));
         }
     }
 }
