@@ -33,6 +33,11 @@ namespace xdeltagui
         
         public void start()
         {
+          if (!Directory.Exists(nnaForm.nnaDir))
+          {
+            nnaForm.update("I can't find the folder " + nnaForm.nnaDir);
+            return;
+          }
           nnaForm.update("Getting current NDS dat...");
           string dat = string.Empty;
           int attempts = 0;

@@ -110,6 +110,13 @@ namespace xdeltagui.Tests
         }
 
         [Fact]
+        public void Start_NoSuchFolder_SaysSo()
+        {
+          string log = waitFor(start(""), "I can't find the folder ");
+          Assert.DoesNotContain("Getting current NDS dat...", log);
+        }
+
+        [Fact]
         public void Patch_XdeltaFails_KeepsRom()
         {
           string dir = romFolder("0002*");
