@@ -426,10 +426,10 @@ namespace xdeltagui
           StartInfo.UseShellExecute = false;
           StartInfo.CreateNoWindow = true;
           Process process = Process.Start(StartInfo);
-          StreamReader srIn = process.StandardError;
+          StreamReader srErr = process.StandardError;
           process.WaitForExit();
           if (process.HasExited) {
-            string errMsg = srIn.ReadToEnd();
+            string errMsg = srErr.ReadToEnd();
             if (errMsg != "") {
               MessageBox.Show(errMsg);
             }
